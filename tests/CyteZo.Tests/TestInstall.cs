@@ -84,11 +84,19 @@ namespace CyteZo.Tests
         }
 
         // Copies the payload into the runtime home without starting anything.
-        public void CopyPayload()
+        public void CopyPayload(string installedVersion = "1.0.0")
         {
             Directory.CreateDirectory(Bin);
             Run("cp", "-r " + Path.Combine(AppDir, "payload") + "/. " + Bin);
-            File.WriteAllText(Path.Combine(Bin, ".installed-version"), "1.0.0");
+            File.WriteAllText(Path.Combine(Bin, ".installed-version"), installedVersion);
+        }
+
+        // Replaces the runtime with a script that prints output and exits with exitCode.
+        public void FakeRuntime(string output, int exitCode)
+        {
+            Directory.CreateDirectory(Bin);
+            File.WriteAllText(RuntimeExe, "#!/bin/sh\ncat <<'OUTPUT'\n" + output + "\nOUTPUT\nexit " + exitCode + "\n");
+            Run("chmod", "+x " + RuntimeExe);
         }
 
         public Result Tray(params string[] args)
@@ -106,6 +114,7 @@ namespace CyteZo.Tests
 
         public void Track(int pid)
         {
+            if (pid <= 0) return;
             try
             {
                 started.Add(Process.GetProcessById(pid));
@@ -164,6 +173,7 @@ namespace CyteZo.Tests
 
         public void Dispose()
         {
+            if (DaemonPid > 0) Track(DaemonPid);
             foreach (Process process in started)
             {
                 try
@@ -174,7 +184,6 @@ namespace CyteZo.Tests
                 {
                 }
             }
-            if (File.Exists(RuntimeExe)) Run(RuntimeExe, "stop --no-keepalive");
             Environment.SetEnvironmentVariable("CYTEZO_HOME", null);
             try
             {

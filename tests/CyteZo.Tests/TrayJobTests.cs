@@ -151,7 +151,7 @@ namespace CyteZo.Tests
                 install.Install();
                 CyteZoRuntime runtime = install.Runtime();
                 string wrapper = File.ReadAllText(install.RuntimeExe);
-                File.WriteAllText(install.RuntimeExe, "#!/bin/sh\necho 'stop refused'\nexit 3\n");
+                install.FakeRuntime("stop refused", 3);
                 CommandResult result = runtime.StopService();
                 File.WriteAllText(install.RuntimeExe, wrapper);
                 Assert.Equal(3, result.ExitCode);
