@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -80,7 +79,7 @@ namespace CyteZo.Tests
             {
                 Directory.CreateDirectory(install.RunDir);
                 File.WriteAllText(Path.Combine(install.RunDir, "daemon.info.json"),
-                    "{\"pid\":" + Process.GetCurrentProcess().Id + ",\"port\":" + install.Port + ",\"instanceId\":\"fake\"}");
+                    "{\"port\":" + install.Port + ",\"instanceId\":\"fake\"}");
                 listener.Prefixes.Add(install.ConsoleUrl + "/");
                 listener.Start();
                 serving = new Thread(Serve) { IsBackground = true };
