@@ -41,7 +41,7 @@ namespace CyteZo.Tests
         }
 
         [Fact]
-        public void AnActiveHandoffLockHoldsRecoveryAndAStaleOneIsRemoved()
+        public void AnActiveHandoffLockHoldsRecoveryAndAStaleOneIsReplacedByACleanupTombstone()
         {
             using (var install = new TestInstall())
             {
@@ -56,9 +56,14 @@ namespace CyteZo.Tests
                 Assert.False(install.Healthy());
 
                 File.WriteAllText(handoffLock + ".owner", ExitedPid().ToString());
+                File.WriteAllText(handoffLock + ".attempt", "attempt-1");
                 runtime.EnsureDaemonRunningIfReady();
                 Assert.Contains("handoff.lock owner is no longer running; removing stale lock", install.TrayLog);
                 Assert.False(File.Exists(handoffLock));
+                Assert.False(File.Exists(handoffLock + ".owner"));
+                string tombstone = File.ReadAllText(handoffLock + ".attempt").Trim();
+                Assert.StartsWith("cleanup.", tombstone);
+                Assert.True(File.Exists(handoffLock + ".attempt." + tombstone + ".ready"));
                 Assert.True(install.Healthy());
             }
         }
