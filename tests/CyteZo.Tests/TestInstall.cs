@@ -141,7 +141,6 @@ namespace CyteZo.Tests
                 if (input != null) process.StandardInput.Write(input);
                 process.StandardInput.Close();
                 Assert.True(process.WaitForExit(180000), file + " " + arguments + " did not exit");
-                process.WaitForExit();
                 return new Result(process.ExitCode, stdout.Result, stderr.Result);
             }
         }
@@ -173,7 +172,7 @@ namespace CyteZo.Tests
 
         public void Dispose()
         {
-            if (DaemonPid > 0) Track(DaemonPid);
+            Track(DaemonPid);
             foreach (Process process in started)
             {
                 try
