@@ -23,7 +23,7 @@ namespace CyteZo.Tests
                 Assert.Contains("\"shellVersion\":\"1.0.0\"", File.ReadAllText(Path.Combine(install.RunDir, "native-shell-capability.json")));
                 Assert.Contains("\"scheme\":\"cytezo\"", File.ReadAllText(Path.Combine(install.RunDir, "native-deeplink-capability.json")));
                 Assert.Equal(install.TrayExe, File.ReadAllText(Path.Combine(install.RunDir, "windows-tray-path")).Trim());
-                Assert.Contains(install.ConsoleUrl + "/", install.Browsed);
+                TestInstall.WaitFor(() => install.Browsed.Contains(install.ConsoleUrl + "/"), "the browser");
                 string run = Path.Combine(install.UserHome, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/run/values.xml");
                 TestInstall.WaitFor(() => TestInstall.ReadOrEmpty(run).Contains(install.TrayExe), "launch at login turned on");
             }
@@ -69,6 +69,7 @@ namespace CyteZo.Tests
                 Assert.Null(runtime.LastRestartError);
                 Assert.NotEqual(before, install.DaemonPid);
                 Assert.True(install.Healthy());
+                TestInstall.WaitFor(() => install.Browsed.Length > 0, "the browser");
                 Assert.Equal(install.ConsoleUrl + "\n", install.Browsed);
             }
         }
