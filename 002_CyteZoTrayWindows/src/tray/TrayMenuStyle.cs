@@ -8,7 +8,7 @@ namespace CyteZo.Tray
     {
         public static ContextMenuStrip Create()
         {
-            var menu = new ContextMenuStrip();
+            var menu = new TrayMenu();
             menu.ShowImageMargin = false;
             menu.ShowCheckMargin = true;
             return menu;
@@ -28,6 +28,18 @@ namespace CyteZo.Tray
                 {
                     item.Margin = new Padding(0, 2, 0, 2);
                 }
+            }
+        }
+
+        // The tray rebuilds its menu on every status change and disposes the old one, which may
+        // still be open. Mono keeps an open menu as the keyboard capture until it is dismissed and
+        // hit-tests the capture at the next click, so a menu disposed while open must be dismissed first.
+        private sealed class TrayMenu : ContextMenuStrip
+        {
+            protected override void Dispose(bool disposing)
+            {
+                if (disposing && Visible) ProcessDialogKey(Keys.Escape);
+                base.Dispose(disposing);
             }
         }
     }
