@@ -70,7 +70,10 @@ namespace CyteZo.Tray
                 runtime.PublishDeepLinkCapability();
                 if (action == "linked-owner") runtime.AssumeLinkedUpdateOwnership(plan);
                 Application.EnableVisualStyles();
-                Application.Run(new TrayAppContext(runtime, localizer, action == "open", coordination));
+                using (var context = new TrayAppContext(runtime, localizer, action == "open", coordination))
+                {
+                    Application.Run(context);
+                }
                 return 0;
             }
         }
