@@ -121,10 +121,12 @@ namespace CyteZo.Tests
                 Assert.Equal("user@example.com", metadata.Email);
 
                 runtime.AppendLog("marker line for the report");
-                CommandResult result = runtime.ReportLogs("It broke \"twice\"", "other@example.com");
+                CommandResult result = runtime.ReportLogs("It broke \"twice\" in C:\\Users\\me\\", "other@example.com");
                 Assert.Equal(0, result.ExitCode);
+                // Windows passes backslashes through unless they come before a quote.
+                Assert.Contains("feedback --message \"It broke \\\"twice\\\" in C:\\Users\\me\\\\\" --email", install.TrayLog);
                 string report = File.ReadAllText(Directory.GetFiles(Path.Combine(install.Home, "feedback"))[0]);
-                Assert.Contains("\"message\":\"It broke \\\"twice\\\"\"", report);
+                Assert.Contains("\"message\":\"It broke \\\"twice\\\" in C:\\\\Users\\\\me\\\\\"", report);
                 Assert.Contains("\"email\":\"other@example.com\"", report);
                 Assert.Contains("marker line for the report", report);
             }

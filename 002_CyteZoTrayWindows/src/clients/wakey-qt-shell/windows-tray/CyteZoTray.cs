@@ -4011,7 +4011,8 @@ namespace CyteZo.Tray
 
         private string QuoteArg(string value)
         {
-            return "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            string escaped = Regex.Replace(value, "(\\\\*)\"", "$1$1\\\"");
+            return "\"" + Regex.Replace(escaped, "(\\\\+)\\z", "$1$1") + "\"";
         }
 
         private string RedactCommand(string arguments)
