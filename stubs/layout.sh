@@ -9,7 +9,7 @@ root=$(cd "$(dirname "$0")/.." && pwd)
 out=$(mkdir -p "$1" && cd "$1" && pwd)
 dotnet build "$root/CyteZo.sln" -nologo -v q > "$out/build.log" || { cat "$out/build.log"; exit 1; }
 
-tray=$root/002_CyteZoTrayWindows/bin/Debug/net48
+tray=$root/CyteZo.Tray/bin/Debug/net48
 install=$out/install
 mkdir -p "$install/payload/qodercli" "$install/payload/resources/build-info"
 cp -u "$tray/CyteZoTray.exe" "$tray/payload-manifest.json" "$install/"
@@ -17,7 +17,7 @@ cp -ru "$tray/i18n" "$install/"
 cp -u "$root/stubs/cytezo-bootstrapper/bin/Debug/net48/cytezo-bootstrapper.exe" "$install/"
 cp -u "$root/stubs/cytezo/bin/Debug/net48/cytezo-runtime.exe" "$install/payload/"
 cp -u "$root/stubs/cytezo/cytezo.sh" "$install/payload/cytezo.exe"
-launcher=$root/001_src/bin/Debug/net48/cytezo-dws.exe
+launcher=$root/cytezo-dws/bin/Debug/net48/cytezo-dws.exe
 if [ "$launcher" -nt "$install/payload/cytezo-dws.exe" ]; then
     mkbundle --simple --machine-config /etc/mono/4.5/machine.config --config /etc/mono/config \
         -L /usr/lib/mono/4.5 -o "$install/payload/cytezo-dws.exe" "$launcher" > /dev/null
