@@ -758,7 +758,7 @@ namespace CyteZo.Tray
                 if (DaemonProcessPresent())
                 {
                     AppendLog("daemon process exists but health is not ready; waiting before open");
-                    if (!WaitForHealth(120000))
+                    if (!WaitForHealth(DaemonStartupTimeoutMs))
                     {
                         EnsureDaemonRunningIfReady();
                     }
@@ -796,7 +796,7 @@ namespace CyteZo.Tray
             }
             else if (!OpenConsole())
             {
-                if (HandoffPreventsWatchdogRecovery() && WaitForHealth(120000)) OpenConsole();
+                if (HandoffPreventsWatchdogRecovery() && WaitForHealth(DaemonStartupTimeoutMs)) OpenConsole();
                 else if (!OpenConsole() && !ReadStartupConflict(restartStarted))
                     LastRestartError = localizer.T("error.bootstrap");
             }
@@ -3339,7 +3339,7 @@ namespace CyteZo.Tray
             if (DaemonProcessPresent())
             {
                 AppendLog("daemon process exists but health is not ready; waiting instead of starting another process");
-                return WaitForHealth(120000);
+                return WaitForHealth(DaemonStartupTimeoutMs);
             }
 
             int port = preferredPort ?? ResolveDaemonRestartPort();
@@ -3356,12 +3356,12 @@ namespace CyteZo.Tray
                         " output=" + SanitizeDiagnosticOutput(activationResult.Output));
                     return false;
                 }
-                return WaitForHealth(120000);
+                return WaitForHealth(DaemonStartupTimeoutMs);
             }
 
             string args = "__daemon --host 127.0.0.1 --port " + port.ToString(CultureInfo.InvariantCulture);
             CommandResult daemonResult = RunCyteZo(args, false, false);
-            return WaitForHealth(120000, daemonResult.ProcessId, bootstrapStarted);
+            return WaitForHealth(DaemonStartupTimeoutMs, daemonResult.ProcessId, bootstrapStarted);
         }
 
         private bool OpenConsole()

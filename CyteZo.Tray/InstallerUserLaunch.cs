@@ -94,7 +94,7 @@ namespace CyteZo.Tray
                     IntPtr token;
                     uint elevation, size;
                     if (OpenProcessToken(GetCurrentProcess(), 8, out token))
-                        try { if (GetTokenInformation(token, 20, out elevation, 4, out size)) metadata["self_elevated"] = elevation != 0; }
+                        try { if (GetTokenInformation(token, TokenElevation, out elevation, 4, out size)) metadata["self_elevated"] = elevation != 0; }
                         finally { CloseHandle(token); }
                 }
                 catch { }
@@ -250,7 +250,7 @@ namespace CyteZo.Tray
                 {
                     Mark("recovery.self_identity");
                     using (var selfProcess = ProcessIdentity.Open((uint)Process.GetCurrentProcess().Id))
-                        if ((selfProcess.RedirectionFlags & 1) == 0) return false;
+                        if ((selfProcess.RedirectionFlags & RedirectionTrustEnforced) == 0) return false;
                     Complete();
                 }
                 exitCode = Launch(action, plan);

@@ -128,7 +128,7 @@ namespace CyteZo.Tray
                         if (yieldingToInstaller) return;
                         int exitCode = runtime.RunBootstrapper();
                         if (exitCode == 0) runtime.WriteFirstLaunchMarker();
-                        if (exitCode == 125)
+                        if (exitCode == CyteZoRuntime.BootstrapDeferredForHandoffExitCode)
                         {
                             runtime.AppendLog("bootstrap deferred: restart handoff owns startup");
                             RefreshSnapshot();
