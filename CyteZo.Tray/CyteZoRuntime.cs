@@ -279,7 +279,7 @@ namespace CyteZo.Tray
             try
             {
                 var request = (HttpWebRequest)WebRequest.Create(
-                    "http://127.0.0.1:" + port.ToString(CultureInfo.InvariantCulture) + "/api/mcp-auth/deeplink/callback");
+                    "http://127.0.0.1:" + port.ToString(CultureInfo.InvariantCulture) + McpOAuthDeepLink.DaemonCallbackPath);
                 request.Method = "POST";
                 request.ContentType = "application/json";
                 request.ContentLength = body.Length;
@@ -3572,7 +3572,7 @@ namespace CyteZo.Tray
         {
             try
             {
-                var request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + port.ToString(CultureInfo.InvariantCulture) + "/api/v1/system/health");
+                var request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + port.ToString(CultureInfo.InvariantCulture) + McpOAuthDeepLink.DaemonHealthPath);
                 request.Timeout = timeoutMs;
                 request.ReadWriteTimeout = timeoutMs;
                 // Prevent an inherited proxy or redirect from converting a
