@@ -1534,7 +1534,7 @@ namespace CyteZo.Tray
                 string pendingUpdateDir = Path.Combine(BinRoot, ".pending-update");
                 string pendingGalrinorCliDir = Path.Combine(pendingUpdateDir, "qodercli");
                 string galrinorCliDir = Path.Combine(BinRoot, "qodercli");
-                string pendingWakeExe = Path.Combine(pendingUpdateDir, runtimeConfig.CyteZoExeName);
+                string pendingCyteZoExe = Path.Combine(pendingUpdateDir, runtimeConfig.CyteZoExeName);
                 string pendingDwsLauncher = Path.Combine(pendingUpdateDir,
                     runtimeConfig.DwsAgentLauncherBinaryName);
                 string pendingManagedGalrinorCli = Path.Combine(pendingGalrinorCliDir,
@@ -1545,20 +1545,20 @@ namespace CyteZo.Tray
                 string managedGalrinorCli = Path.Combine(galrinorCliDir,
                     runtimeConfig.ManagedGalrinorCliBinaryName);
                 string resourcesDir = Path.Combine(BinRoot, "resources");
-                string backupWakeExe = Path.Combine(backupDir, runtimeConfig.CyteZoExeName);
+                string backupCyteZoExe = Path.Combine(backupDir, runtimeConfig.CyteZoExeName);
                 string backupDwsLauncher = Path.Combine(backupDir,
                     runtimeConfig.DwsAgentLauncherBinaryName);
                 string backupManagedGalrinorCli = Path.Combine(backupDir, "qodercli",
                     runtimeConfig.ManagedGalrinorCliBinaryName);
                 string backupResourcesDir = Path.Combine(backupDir, "resources");
-                if (File.Exists(backupWakeExe) && File.Exists(CyteZoExe) && File.Exists(pendingWakeExe) ||
+                if (File.Exists(backupCyteZoExe) && File.Exists(CyteZoExe) && File.Exists(pendingCyteZoExe) ||
                     File.Exists(backupDwsLauncher) && File.Exists(dwsLauncher) && File.Exists(pendingDwsLauncher) ||
                     File.Exists(backupManagedGalrinorCli) && File.Exists(managedGalrinorCli) && File.Exists(pendingManagedGalrinorCli) ||
                     Directory.Exists(backupResourcesDir) && Directory.Exists(resourcesDir) && Directory.Exists(pendingResourcesDir))
                 {
                     return false;
                 }
-                HandoffTupleSnapshot postSnapshotSnapshot;
+                HandoffTupleSnapshot recapturedTupleSnapshot;
                 if (capturedTupleSnapshot != null)
                 {
                     // The fixed attempt file is only the exact-generation
@@ -1567,19 +1567,19 @@ namespace CyteZo.Tray
                     // because the old owner has already exited. Any new or
                     // replaced attempt file, however, abandons recovery
                     // without deleting its replacement tuple.
-                    if (!TrySnapshotHandoffTuple(handoffLockFile, handoffOwnerFile, handoffAttemptFile, out postSnapshotSnapshot) ||
-                        !HandoffTupleSnapshotsMatch(capturedTupleSnapshot, postSnapshotSnapshot) ||
+                    if (!TrySnapshotHandoffTuple(handoffLockFile, handoffOwnerFile, handoffAttemptFile, out recapturedTupleSnapshot) ||
+                        !HandoffTupleSnapshotsMatch(capturedTupleSnapshot, recapturedTupleSnapshot) ||
                         !HandoffFileMatches(handoffAttemptFile + "." + currentAttemptId + ".ready", true, currentAttemptId))
                     {
                         return false;
                     }
                 }
 
-                MovePendingUpdateArtifactIfDestinationMissing(CyteZoExe, pendingWakeExe);
+                MovePendingUpdateArtifactIfDestinationMissing(CyteZoExe, pendingCyteZoExe);
                 MovePendingUpdateArtifactIfDestinationMissing(dwsLauncher, pendingDwsLauncher);
                 MovePendingUpdateArtifactIfDestinationMissing(managedGalrinorCli, pendingManagedGalrinorCli);
                 MovePendingUpdateArtifactIfDestinationMissing(resourcesDir, pendingResourcesDir);
-                MovePendingUpdateArtifactIfDestinationMissing(backupWakeExe, CyteZoExe);
+                MovePendingUpdateArtifactIfDestinationMissing(backupCyteZoExe, CyteZoExe);
                 MovePendingUpdateArtifactIfDestinationMissing(backupDwsLauncher, dwsLauncher);
                 MovePendingUpdateArtifactIfDestinationMissing(backupManagedGalrinorCli, managedGalrinorCli);
                 MovePendingUpdateArtifactIfDestinationMissing(backupResourcesDir, resourcesDir);
@@ -1623,14 +1623,14 @@ namespace CyteZo.Tray
                           installedVersionValue, StringComparison.Ordinal)) ||
                      (string.Equals(installedVersionState, "absent", StringComparison.Ordinal) &&
                       !File.Exists(formalInstalledVersion))) &&
-                    (File.Exists(pendingWakeExe) &&
+                    (File.Exists(pendingCyteZoExe) &&
                      File.Exists(pendingDwsLauncher) &&
                      File.Exists(pendingManagedGalrinorCli) &&
                      Directory.Exists(pendingResourcesDir) && File.Exists(pendingVersion) &&
                      File.Exists(Path.Combine(pendingUpdateDir, "payload-manifest.json")) &&
                      File.Exists(Path.Combine(pendingUpdateDir, "cytezo-runtime-inventory.exe")) &&
                      File.ReadAllText(pendingVersion).Trim().Length > 0 &&
-                     !File.Exists(backupWakeExe) && !File.Exists(backupDwsLauncher) &&
+                     !File.Exists(backupCyteZoExe) && !File.Exists(backupDwsLauncher) &&
                      !File.Exists(backupManagedGalrinorCli)) && !Directory.Exists(backupResourcesDir);
                 if (!installationCommitted) return false;
                 bool recoveredAbsentBaseline = string.Equals(
@@ -3126,7 +3126,7 @@ namespace CyteZo.Tray
                             }
                         }
                     }
-                    bool blocked = false;
+                    bool stoppedAny = false;
                     foreach (Process process in Process.GetProcessesByName("powershell"))
                     {
                         using (process)
@@ -3144,10 +3144,10 @@ namespace CyteZo.Tray
                             }
                             GC.KeepAlive(keepHandle);
                             AppendLog("installer stopped verified runtime update process");
-                            blocked = true;
+                            stoppedAny = true;
                         }
                     }
-                    if (!blocked) return !HandoffPreventsWatchdogRecovery();
+                    if (!stoppedAny) return !HandoffPreventsWatchdogRecovery();
                 }
                 catch (Exception error)
                 {
