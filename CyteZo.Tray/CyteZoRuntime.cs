@@ -1211,7 +1211,7 @@ namespace CyteZo.Tray
                 foreach (string path in paths)
                 {
                     if (!File.Exists(path) || (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) return "";
-                    var info = new System.IO.FileInfo(path);
+                    var info = new FileInfo(path);
                     string relative = Path.GetFullPath(path).Substring(rootPath.Length + 1).Replace('\\', '/');
                     canonical.Append(relative).Append('\0')
                         .Append(info.Length.ToString(CultureInfo.InvariantCulture)).Append('\0')

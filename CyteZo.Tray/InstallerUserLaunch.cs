@@ -345,27 +345,27 @@ namespace CyteZo.Tray
             var recovery = new RestoreExecution(deadline);
             try
             {
-            int restoreResult = LaunchFailureExitCode;
-            var trace = diagnostics;
-            Thread restoreThread = new Thread(delegate ()
-            {
-                diagnostics = trace;
-                try { restoreResult = action(recovery); }
-                catch (Exception exception) { if (trace != null) trace.Failure(exception); }
-                if (trace != null) trace.Return(restoreResult);
-            });
-            restoreThread.IsBackground = true;
-            restoreThread.SetApartmentState(ApartmentState.STA);
-            restoreThread.Start();
-            if (!restoreThread.Join(recovery.RemainingMs))
-            {
-                if (trace != null) trace.Timeout(recovery.BudgetMs);
-                try { recovery.StopChild(); }
-                finally { Environment.Exit(LaunchFailureExitCode); }
-            }
-            if (recovery.RemainingMs == 0) restoreResult = LaunchFailureExitCode;
-            if (restoreResult != 0) { try { recovery.StopChild(); } catch { } }
-            return restoreResult;
+                int restoreResult = LaunchFailureExitCode;
+                var trace = diagnostics;
+                Thread restoreThread = new Thread(delegate ()
+                {
+                    diagnostics = trace;
+                    try { restoreResult = action(recovery); }
+                    catch (Exception exception) { if (trace != null) trace.Failure(exception); }
+                    if (trace != null) trace.Return(restoreResult);
+                });
+                restoreThread.IsBackground = true;
+                restoreThread.SetApartmentState(ApartmentState.STA);
+                restoreThread.Start();
+                if (!restoreThread.Join(recovery.RemainingMs))
+                {
+                    if (trace != null) trace.Timeout(recovery.BudgetMs);
+                    try { recovery.StopChild(); }
+                    finally { Environment.Exit(LaunchFailureExitCode); }
+                }
+                if (recovery.RemainingMs == 0) restoreResult = LaunchFailureExitCode;
+                if (restoreResult != 0) { try { recovery.StopChild(); } catch { } }
+                return restoreResult;
             }
             finally { recovery.Dispose(); }
         }
@@ -754,7 +754,7 @@ namespace CyteZo.Tray
                     Complete();
                     Call("Shell.Application", shellWindowPid);
                     result.shell = result.background.GetType().InvokeMember("Application",
-                        System.Reflection.BindingFlags.GetProperty, null, result.background, new object[] { });
+                        BindingFlags.GetProperty, null, result.background, new object[] { });
                     Complete();
                     return result;
                 }
@@ -768,7 +768,7 @@ namespace CyteZo.Tray
             internal void Start(string executable, string arguments)
             {
                 Call("ShellExecute", Process.Pid); shell.GetType().InvokeMember("ShellExecute",
-                    System.Reflection.BindingFlags.InvokeMethod | System.Reflection.BindingFlags.IgnoreReturn,
+                    BindingFlags.InvokeMethod | BindingFlags.IgnoreReturn,
                     null, shell, new object[] { executable, arguments, Path.GetDirectoryName(executable), "open", 0 });
             }
             public void Dispose()

@@ -708,7 +708,7 @@ namespace CyteZo.Tray
                 return;
             }
 
-                RunBackground(action);
+            RunBackground(action);
         }
 
         private void ConfirmAndRun(string titleKey, string bodyKey, Action action)
