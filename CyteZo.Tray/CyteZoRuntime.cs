@@ -592,13 +592,13 @@ namespace CyteZo.Tray
             string[] bootstrapLines = result.Output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < bootstrapLines.Length; i += 1)
             {
-                string trimmedLine = bootstrapLines[i];
-                if (!trimmedLine.StartsWith("WARNING: Could not update user PATH;", StringComparison.Ordinal))
+                string bootstrapLine = bootstrapLines[i];
+                if (!bootstrapLine.StartsWith("WARNING: Could not update user PATH;", StringComparison.Ordinal))
                 {
                     continue;
                 }
                 UserPathWarning = true;
-                AppendLog("bootstrapper warning: " + SanitizeDiagnosticOutput(trimmedLine));
+                AppendLog("bootstrapper warning: " + SanitizeDiagnosticOutput(bootstrapLine));
             }
             if (result.ExitCode != 0)
             {
@@ -2964,10 +2964,10 @@ namespace CyteZo.Tray
                 string recoveryArchive = null;
                 try
                 {
-                    string[] evidencePaths = new[] { ".pending-update-backup", ".pending-update" };
-                    for (int i = 0; i < evidencePaths.Length; i += 1)
+                    string[] evidenceNames = new[] { ".pending-update-backup", ".pending-update" };
+                    for (int i = 0; i < evidenceNames.Length; i += 1)
                     {
-                        string evidenceName = evidencePaths[i];
+                        string evidenceName = evidenceNames[i];
                         string evidencePath = Path.Combine(BinRoot, evidenceName);
                         if (!Directory.Exists(evidencePath) && !File.Exists(evidencePath)) continue;
                         if (recoveryArchive == null)
