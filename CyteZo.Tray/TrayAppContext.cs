@@ -27,6 +27,7 @@ namespace CyteZo.Tray
         private bool launchAtLoginMenuState;
         private bool launchAtLoginMenuQueryInProgress;
         private bool launchAtLoginMenuRefreshPending;
+        private bool menuRebuildPending;
 
         public TrayAppContext(
             CyteZoRuntime runtime,
@@ -185,6 +186,10 @@ namespace CyteZo.Tray
 
         private void RebuildMenu()
         {
+            // A menu the user has open stays as it is; it is rebuilt once it closes.
+            var open = notifyIcon.ContextMenuStrip;
+            menuRebuildPending = open != null && open.Visible;
+            if (menuRebuildPending) return;
             var menu = TrayMenuStyle.Create();
 
             var status = TrayMenuStyle.Apply(new ToolStripMenuItem(string.Format(localizer.T("template.status"), statusText)));
@@ -238,6 +243,7 @@ namespace CyteZo.Tray
             launchAtLoginMenuItem = launchAtLogin;
             launchAtLogin.Checked = launchAtLoginMenuState;
             menu.Opening += delegate { RefreshLaunchAtLoginMenuStatus(); };
+            menu.Closed += delegate { if (menuRebuildPending && !disposed) uiInvoker.BeginInvoke((MethodInvoker)RebuildMenu); };
             menu.Items.Add(launchAtLogin);
             menu.Items.Add(Item("menu.reportLogs", delegate { RunBackground(ReportLogs); }));
             menu.Items.Add(Item("menu.about", delegate { ShowAbout(); }));

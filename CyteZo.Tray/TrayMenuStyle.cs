@@ -31,9 +31,9 @@ namespace CyteZo.Tray
             }
         }
 
-        // The tray rebuilds its menu on every status change and disposes the old one, which may
-        // still be open. Mono keeps an open menu as the keyboard capture until it is dismissed and
-        // hit-tests the capture at the next click, so a menu disposed while open must be dismissed first.
+        // The tray rebuilds its menu on status changes and disposes the old one. Mono keeps an open
+        // menu as the keyboard capture until it is dismissed and hit-tests the capture at the next
+        // click, so a menu disposed while open must be dismissed first.
         private sealed class TrayMenu : ContextMenuStrip
         {
             protected override void Dispose(bool disposing)

@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Windows.Forms;
 using CyteZo.Tray;
 using Xunit;
 
@@ -26,6 +28,31 @@ namespace CyteZo.Tests
                 TestInstall.WaitFor(() => install.Browsed.Contains(install.ConsoleUrl + "/"), "the browser");
                 string run = Path.Combine(install.UserHome, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/run/values.xml");
                 TestInstall.WaitFor(() => TestInstall.ReadOrEmpty(run).Contains(install.TrayExe), "launch at login turned on");
+            }
+        }
+
+        [Fact]
+        public void AStatusUpdateLeavesTheOpenTrayMenuOpenAndShowsOnceItCloses()
+        {
+            using (var install = new TestInstall())
+            {
+                install.Install();
+                CyteZoRuntime runtime = install.Runtime();
+                using (var coordination = new TrayProcessCoordination(runtime.TrayMutexName))
+                using (var context = new TrayAppContext(runtime, Localizer.Load(install.AppDir), false, coordination))
+                {
+                    var icon = (NotifyIcon)typeof(TrayAppContext).GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(context);
+                    TestInstall.WaitFor(() => { Application.DoEvents(); return icon.ContextMenuStrip.Items[0].Text == "Status: Login required"; }, "the startup status");
+                    ContextMenuStrip open = icon.ContextMenuStrip;
+                    open.Show(0, 0);
+                    typeof(TrayAppContext).GetMethod("SetStatus", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(context, new object[] { "Stopping…" });
+                    Application.DoEvents();
+                    Assert.Same(open, icon.ContextMenuStrip);
+                    Assert.True(open.Visible && !open.IsDisposed);
+                    open.Close();
+                    TestInstall.WaitFor(() => { Application.DoEvents(); return open.IsDisposed; }, "the menu rebuilt");
+                    Assert.Equal("Status: Stopping…", icon.ContextMenuStrip.Items[0].Text);
+                }
             }
         }
 
