@@ -8,7 +8,7 @@ namespace CyteZo.Tray
     {
         public static ContextMenuStrip Create()
         {
-            var menu = new TrayMenu();
+            var menu = new ContextMenuStrip();
             menu.ShowImageMargin = false;
             menu.ShowCheckMargin = true;
             return menu;
@@ -28,18 +28,6 @@ namespace CyteZo.Tray
                 {
                     item.Margin = new Padding(0, 2, 0, 2);
                 }
-            }
-        }
-
-        // The tray rebuilds its menu on status changes and disposes the old one. Mono keeps an open
-        // menu as the keyboard capture until it is dismissed and hit-tests the capture at the next
-        // click, so a menu disposed while open must be dismissed first.
-        private sealed class TrayMenu : ContextMenuStrip
-        {
-            protected override void Dispose(bool disposing)
-            {
-                if (disposing && Visible) ProcessDialogKey(Keys.Escape);
-                base.Dispose(disposing);
             }
         }
     }
